@@ -1,10 +1,7 @@
 using System;
-using System.IO;
 using Microsoft.Win32;
 using System.Diagnostics;
 using System.Reflection;
-using System.Security;
-using System.Security.Principal;
 
 
 
