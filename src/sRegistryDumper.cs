@@ -12,8 +12,7 @@ namespace sRegistryDumper
         private static void usage()
         {
             FileVersionInfo FileVer = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-            Assembly e = System.Reflection.Assembly.GetEntryAssembly();
-            String commandname = e.Location;
+            String commandname = Assembly.GetEntryAssembly().Location;
             // Shows only the executable file name by taking the last part of the entry assembly
             // path after splitting on backslashes.
             System.Console.Error.WriteLine(commandname.Split('\\')[commandname.Split('\\').Length -1] + " ver " + FileVer.FileVersion);
