@@ -278,7 +278,7 @@ namespace sRegistryDumper
                                 // ",,index,text" under this header, keeping the comma-separated
                                 // column layout.
                                 System.Console.WriteLine(iRegistryKey.Name + "\\" + iValueName + ",multi_string,");
-                                String[] MultiString = ((String[])(o));
+                                String[] MultiString = (String[])o;
                                 for (int j = 0; j < MultiString.Length; j++)
                                 {
                                     System.Console.Write(",,");
@@ -310,9 +310,7 @@ namespace sRegistryDumper
                                     // Convert.ToInt32 accepts the boxed int the registry returns
                                     // for a DWORD; the cast to uint then shows values with the top
                                     // bit set as unsigned, e.g. -1 prints as 4294967295.
-                                    long v = Convert.ToInt32(o);
-                                    uint v1 = (uint)v;
-                                    System.Console.WriteLine(v1);
+                                    System.Console.WriteLine((uint)Convert.ToInt32(o));
                                     return;
                                 }
                                 catch (System.OverflowException e)
@@ -328,9 +326,7 @@ namespace sRegistryDumper
                                 {
                                     // Same pattern for QWORD: the boxed long is reinterpreted as
                                     // ulong, so -1 prints as 18446744073709551615.
-                                    long o1 = Convert.ToInt64(o);
-                                    ulong o2 = (ulong)o1;
-                                    System.Console.WriteLine(o2);
+                                    System.Console.WriteLine((ulong)Convert.ToInt64(o));
                                     return;
                                 }
                                 catch (System.OverflowException e)
