@@ -62,45 +62,45 @@ namespace sRegistryDumper
             {
                 try
                 {
-                    Microsoft.Win32.RegistryKey s = null;
-                    // An unrecognised hive number leaves s null, and it is reported the same way
+                    Microsoft.Win32.RegistryKey BaseKey = null;
+                    // An unrecognised hive number leaves BaseKey null, and it is reported the same way
                     // as a missing key.
                     switch (argv[0])
                     {
                         case "0":
-                            s = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(argv[1]);
+                            BaseKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(argv[1]);
                             HiveString = "HKLM";
                             break;
                         case "1":
-                            s = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(argv[1]);
+                            BaseKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(argv[1]);
                             HiveString = "HKCU";
                             break;
                         case "2":
-                            s = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(argv[1]);
+                            BaseKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(argv[1]);
                             HiveString = "HKCR";
                             break;
                         case "3":
-                            s = Microsoft.Win32.Registry.Users.OpenSubKey(argv[1]);
+                            BaseKey = Microsoft.Win32.Registry.Users.OpenSubKey(argv[1]);
                             HiveString = "Users";
                             break;
                         case "4":
                             // PerformanceData and DynData may not support opening subkeys on every
                             // system; any exception other than the three caught below ends the
                             // program.
-                            s = Microsoft.Win32.Registry.PerformanceData.OpenSubKey(argv[1]);
+                            BaseKey = Microsoft.Win32.Registry.PerformanceData.OpenSubKey(argv[1]);
                             HiveString = "PerformanceData";
                             break;
                         case "5":
-                            s = Microsoft.Win32.Registry.CurrentConfig.OpenSubKey(argv[1]);
+                            BaseKey = Microsoft.Win32.Registry.CurrentConfig.OpenSubKey(argv[1]);
                             HiveString = "CurrentConfig";
                             break;
                         case "6":
-                            s = Microsoft.Win32.Registry.DynData.OpenSubKey(argv[1]);
+                            BaseKey = Microsoft.Win32.Registry.DynData.OpenSubKey(argv[1]);
                             HiveString = "DynData";
                             break;
                     }
                     // OpenSubKey returns null when the path does not exist.
-                    if (s == null)
+                    if (BaseKey == null)
                     {
                         System.Console.WriteLine("RegistryKey is null.");
                     }
@@ -108,7 +108,7 @@ namespace sRegistryDumper
                     {
                         System.Console.WriteLine("\nHIVE = " + HiveString);
                         System.Console.WriteLine("BaseKey = " + argv[1] + "\n");
-                        RegistryDump(s);
+                        RegistryDump(BaseKey);
                     }
 
                 }
@@ -289,15 +289,15 @@ namespace sRegistryDumper
                             }
                         case RegistryValueKind.Binary:
                             {
-                                byte[] o1 = (byte[])o;
+                                byte[] Bytes = (byte[])o;
                                 System.Console.Write(iRegistryKey.Name + "\\" + iValueName + ",binary,");
-                                for (int k = 0; k < o1.Length; k++)
+                                for (int k = 0; k < Bytes.Length; k++)
                                 {
                                     System.Console.Write(" ");
                                     // Pads single-digit bytes so each byte prints as two hex
                                     // digits, e.g. 10 becomes "0a" rather than "a".
-                                    if (o1[k] < 16) { System.Console.Write("0"); }
-                                    System.Console.Write(Convert.ToString(o1[k], 16));
+                                    if (Bytes[k] < 16) { System.Console.Write("0"); }
+                                    System.Console.Write(Convert.ToString(Bytes[k], 16));
                                 }
                                 System.Console.Write("\n");
                                 return;
