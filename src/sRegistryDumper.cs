@@ -159,7 +159,7 @@ namespace sRegistryDumper
             {
                 // Reported as access denied; the key and all later keys are still processed,
                 // because the walk keeps going after any error.
-                ErrorPrint(e, iRegistryKey.Name + ",Exception,AccessDenied(NullReferenceException - GetValueNames)");
+                ErrorPrint(e, iRegistryKey?.Name + ",Exception,AccessDenied(NullReferenceException - GetValueNames)");
             }
             catch (System.Security.SecurityException e)
             {
@@ -216,7 +216,7 @@ namespace sRegistryDumper
             }
             catch (System.NullReferenceException e)
             {
-                ErrorPrint(e, iRegistryKey.Name + ",Exception,AccessDenied(NullReferenceException - GetSubKeyNames)");
+                ErrorPrint(e, iRegistryKey?.Name + ",Exception,AccessDenied(NullReferenceException - GetSubKeyNames)");
             }
             catch (System.Security.SecurityException e)
             {
