@@ -195,10 +195,12 @@ namespace sRegistryDumper
                         // OpenSubKey returns null when the subkey is gone or cannot be opened; the
                         // recursive call then fails inside its own try blocks and reports
                         // NullReferenceException as access denied.
-                        Microsoft.Win32.RegistryKey iRegistryKeyChild = iRegistryKey.OpenSubKey(SubKeys[i]);
-                        // Recursion depth follows key nesting depth. Child keys are not closed
-                        // here.
-                        RegistryDump(iRegistryKeyChild);
+                        // Recursion depth follows key nesting depth. Each child key is closed
+                        // once its walk ends.
+                        using (Microsoft.Win32.RegistryKey iRegistryKeyChild = iRegistryKey.OpenSubKey(SubKeys[i]))
+                        {
+                            RegistryDump(iRegistryKeyChild);
+                        }
                     }
                     catch (System.Security.SecurityException e)
                     {
